@@ -18,10 +18,10 @@ namespace CivilizationGame
         private Timer gameTimer;
         private Label lblTime, lblPop, lblMorale, lblPolicy, lblActions, lblCoin, lblSeason;
         private ListBox lbResources, lbOperations, lbBuildings, lbNations, lbEvents;
-        private Button btnCollectWood, btnCollectStone, btnCollectClay, btnCollectCoal, btnCollectIronOre, btnCollectCopperOre;
+        private Button btnCollectWood, btnCollectStone, btnCollectClay, btnCollectCoal, btnCollectIronOre, btnCollectCopperOre, btnCollectMercuryOre;
         private Button btnCollectWildWheatSpring, btnCollectWildWheatWinter, btnCollectWildLinen;
         private Button btnBuildStoneAxe, btnBuildStonePick, btnBuildWoodenHouse, btnBuildStoneWoodHouse, btnBuildKiln;
-        private Button btnBuildIronAxe, btnBuildIronPick, btnBuildBlastFurnace, btnBuildFermentedDough, btnBuildBread;
+        private Button btnBuildIronAxe, btnBuildIronPick, btnBuildBlastFurnace, btnBuildFermentedDough, btnBuildBread, btnBuildCoinMold;
         private Button btnSmeltIron, btnSmeltCopper, btnSmeltMercury;
         private Button btnPlantWheatSpring, btnPlantWheatWinter, btnPlantLinen, btnPlantCabbage;
         private Button btnHuntBoar, btnHuntBison;
@@ -379,11 +379,12 @@ namespace CivilizationGame
             btnCollectCoal = new Button { Location = new Point(x, y), Text = "采煤炭" }; y += 30;
             btnCollectIronOre = new Button { Location = new Point(x, y), Text = "采铁矿" }; y += 30;
             btnCollectCopperOre = new Button { Location = new Point(x, y), Text = "采铜矿" }; y += 30;
+            btnCollectMercuryOre = new Button { Location = new Point(x, y), Text = "采汞矿" }; y += 30;
             btnCollectWildWheatSpring = new Button { Location = new Point(x, y), Text = "采野春小麦" }; y += 30;
             btnCollectWildWheatWinter = new Button { Location = new Point(x, y), Text = "采野冬小麦" }; y += 30;
             btnCollectWildLinen = new Button { Location = new Point(x, y), Text = "采野亚麻" }; y += 30;
 
-            int bx = 220, by = 340;
+            int bx = 220, by = y;
             btnBuildStoneAxe = new Button { Location = new Point(bx, by), Text = "石斧" }; bx += 60;
             btnBuildStonePick = new Button { Location = new Point(bx, by), Text = "石镐" }; bx += 60;
             btnBuildIronAxe = new Button { Location = new Point(bx, by), Text = "铁斧" }; bx += 60;
@@ -393,7 +394,8 @@ namespace CivilizationGame
             btnBuildKiln = new Button { Location = new Point(bx, by), Text = "窑" }; bx = 220; by += 30;
             btnBuildBlastFurnace = new Button { Location = new Point(bx, by), Text = "高炉" }; bx += 60;
             btnBuildFermentedDough = new Button { Location = new Point(bx, by), Text = "发酵面糊" };bx += 80;
-            btnBuildBread = new Button { Location = new Point(bx, by), Text = "面包" };bx = 220; by += 30;
+            btnBuildBread = new Button { Location = new Point(bx, by), Text = "面包" };bx += 60;
+            btnBuildCoinMold = new Button { Location = new Point(bx, by), Text = "铸币模具" }; bx = 220; by += 30;
             btnSmeltIron = new Button { Location = new Point(bx, by), Text = "炼铁" }; bx += 60;
             btnSmeltCopper = new Button { Location = new Point(bx, by), Text = "炼铜" }; bx += 60;
             btnSmeltMercury = new Button { Location = new Point(bx, by), Text = "炼汞" }; bx = 220; by += 30;
@@ -446,11 +448,11 @@ namespace CivilizationGame
                 lblTime, lblPop, lblMorale, lblPolicy, lblActions, lblCoin, lblSeason,
                 lbResources, lbOperations, lbBuildings, lbNations, lbEvents,
                 btnCollectWood, btnCollectStone, btnCollectClay, btnCollectCoal,
-                btnCollectIronOre, btnCollectCopperOre,
+                btnCollectIronOre, btnCollectCopperOre, btnCollectMercuryOre,
                 btnCollectWildWheatSpring, btnCollectWildWheatWinter, btnCollectWildLinen,
                 btnBuildStoneAxe, btnBuildStonePick, btnBuildIronAxe, btnBuildIronPick,
                 btnBuildWoodenHouse, btnBuildStoneWoodHouse, btnBuildKiln,
-                btnBuildBlastFurnace, btnBuildFermentedDough, btnBuildBread,
+                btnBuildBlastFurnace, btnBuildFermentedDough, btnBuildBread, btnBuildCoinMold,
                 btnSmeltIron, btnSmeltCopper, btnSmeltMercury,
                 btnPlantWheatSpring, btnPlantWheatWinter, btnPlantLinen, btnPlantCabbage,
                 btnHuntBoar, btnHuntBison,
@@ -475,6 +477,7 @@ namespace CivilizationGame
             btnCollectCoal.Click += (s, e) => StartCollect(ResourceType.Coal);
             btnCollectIronOre.Click += (s, e) => StartCollect(ResourceType.IronOre);
             btnCollectCopperOre.Click += (s, e) => StartCollect(ResourceType.CopperOre);
+            btnCollectMercuryOre.Click += (s, e) => StartCollect(ResourceType.MercuryOre);
             btnBuildStoneAxe.Click += (s, e) => StartBuild(BuildingType.StoneAxe);
             btnBuildStonePick.Click += (s, e) => StartBuild(BuildingType.StonePickaxe);
             btnBuildIronAxe.Click += (s, e) => StartBuild(BuildingType.IronAxe);
@@ -484,6 +487,7 @@ namespace CivilizationGame
             btnBuildBlastFurnace.Click += (s, e) => StartBuild(BuildingType.BlastFurnace);
             btnBuildFermentedDough.Click += (s, e) => StartBuild(BuildingType.FermentedDough);
             btnBuildBread.Click += (s, e) => StartBuild(BuildingType.Bread);
+            btnBuildCoinMold.Click += (s, e) => StartBuild(BuildingType.CoinMold);
             btnSmeltIron.Click += (s, e) => StartSmelt(ResourceType.IronOre);
             btnSmeltCopper.Click += (s, e) => StartSmelt(ResourceType.CopperOre);
             btnSmeltMercury.Click += (s, e) => StartSmelt(ResourceType.MercuryOre);
@@ -510,6 +514,7 @@ namespace CivilizationGame
             btnCollectCoal.Enabled = enabled;
             btnCollectIronOre.Enabled = enabled;
             btnCollectCopperOre.Enabled = enabled;
+            btnCollectMercuryOre.Enabled = enabled;
             btnCollectWildWheatSpring.Enabled = enabled;
             btnCollectWildWheatWinter.Enabled = enabled;
             btnCollectWildLinen.Enabled = enabled;
@@ -523,6 +528,7 @@ namespace CivilizationGame
             btnBuildBlastFurnace.Enabled = enabled;
             btnBuildFermentedDough.Enabled = enabled;
             btnBuildBread.Enabled = enabled;
+            btnBuildCoinMold.Enabled = enabled;
             btnSmeltIron.Enabled = enabled;
             btnSmeltCopper.Enabled = enabled;
             btnSmeltMercury.Enabled = enabled;
@@ -1172,6 +1178,7 @@ namespace CivilizationGame
             // Saving makes the same map reload on the next start.
             bmp.Save("map.png", ImageFormat.Png);
             hasClosedBoundaries = false;
+            lblInitStatus.Text = "初始化: 未检测到闭合边界，请按住鼠标左键拖动圈地";
             AnalyzeMapForDrawing(bmp);
         }
         #endregion
