@@ -1169,7 +1169,7 @@ namespace CivilizationGame
                 grid = newGrid;
             }
             // The sea colour lies inside the band that AnalyzeMapForDrawing treats as sea.
-            Color land = Color.Green, sea = Color.FromArgb(5, 65, 180);
+            Color land = Color.Green, sea = Color.FromArgb(5, 65, 150);
             for (int x = 0; x < width; x++)
                 for (int y = 0; y < height; y++)
                     bmp.SetPixel(x, y, grid[x, y] ? land : sea);
@@ -1958,7 +1958,7 @@ namespace CivilizationGame
 
                     CheckConstructionAbuse();
                     CheckMilitarismAbuse();
-                    CheckWeakRuler();
+                    CheckWeakRuler(oldTime);
                     CheckPowerfulMinisters();
                     CheckAutoProduction();
                     CheckRandomEvent();
@@ -2169,9 +2169,9 @@ namespace CivilizationGame
                                      op.CropType == "春小麦" ? ResourceType.Wheat :
                                      op.CropType == "冬小麦" ? ResourceType.Wheat :
                                      ResourceType.Cabbage;
-                        // The normal harvest is 20. Keeping seed gives 5 instead, plus morale +1.
+                        // The normal harvest is 10. Keeping seed gives 5 instead, plus morale +1.
                         // Both are scaled by the wage multiplier.
-                        int baseYield = 20;
+                        int baseYield = 10;
                         int yield = baseYield * tripMultiplier;
                         // The keep-seed yield replaces the normal one rather than adding to it.
                         if (op.Amount == 1) yield = 5 * tripMultiplier;
@@ -2300,7 +2300,7 @@ namespace CivilizationGame
             }
         }
 
-        private void CheckWeakRuler()
+        private void CheckWeakRuler(double oldTime)
         {
             // Low prestige, or 无为而治 kept past 4380 points, counts as a weak ruler.
             if (gameState.Prestige < 50 || (gameState.Policy == "无为而治" && gameState.CurrentTimePoints > 4380))
@@ -2315,12 +2315,12 @@ namespace CivilizationGame
                 }
                 else
                 {
-                    // The loss is recomputed from the start time on every tick, so it repeats
-                    // every tick rather than once per 120 points. Example: 240 points in →
-                    // prestige −4 and military morale −1 on each tick.
+                    // Only the 120-point periods completed since the previous tick are charged, so
+                    // after 240 points the totals lost are prestige −4 and military morale −1.
                     int passed = (int)((gameState.CurrentTimePoints - gameState.WeakRulerStartTime) / 120.0);
-                    int prestigeLoss = passed * 2;
-                    int militaryLoss = passed / 2;
+                    int passedBefore = (int)((oldTime - gameState.WeakRulerStartTime) / 120.0);
+                    int prestigeLoss = (passed - passedBefore) * 2;
+                    int militaryLoss = passed / 2 - passedBefore / 2;
                     gameState.Prestige = Math.Max(0, gameState.Prestige - prestigeLoss);
                     gameState.MilitaryMorale = Math.Max(0, gameState.MilitaryMorale - militaryLoss);
                 }

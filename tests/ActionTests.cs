@@ -35,6 +35,23 @@ public class ActionTests
     }
 
     [Fact]
+    public void Plant_HarvestsWhatTheKeepSeedDialogPromises()
+    {
+        using (var g = new Game())
+        {
+            g.Start();
+            g.Press("种春小麦", "No", "0", "Yes", "Yes");
+            g.Press("种白菜", "Yes", "0", "Yes", "Yes");
+            Assert.Equal(4, g[ResourceType.SeedWheatSpring]);
+            g.Advance(320);
+            Assert.Equal(5, g[ResourceType.Cabbage]);
+            Assert.Equal(51, g.State.Morale);
+            g.Advance(80);
+            Assert.Equal(10, g[ResourceType.Wheat]);
+        }
+    }
+
+    [Fact]
     public void CoinMold_ThenCastCoin_Puts5CoinsAUnitInTheCounter()
     {
         using (var g = new Game())

@@ -20,4 +20,19 @@ public class MapTests
             Assert.Equal(DrawMode, ((Label)g.Field("lblInitStatus")).Text);
         }
     }
+
+    [Fact]
+    public void FirstStart_GeneratesAndSavesAMap_WhoseSeaIsSea()
+    {
+        using (var g = new Game(writeMap: false))
+        {
+            Assert.True(File.Exists("map.png"));
+            Assert.Equal(DrawMode, ((Label)g.Field("lblInitStatus")).Text);
+            var map = (Bitmap)g.Field("originalMap");
+            var regions = (int[,])g.Field("regionMap");
+            var sea = Enumerable.Range(0, map.Width).Select(x => new Point(x, map.Height / 2))
+                .First(p => map.GetPixel(p.X, p.Y).ToArgb() != Color.Green.ToArgb());
+            Assert.Equal(-1, regions[sea.X, sea.Y]);
+        }
+    }
 }
