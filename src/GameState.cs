@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using System.Linq;
 
 namespace CivilizationGame
 {
@@ -61,6 +62,13 @@ namespace CivilizationGame
     }
 
     [Serializable]
+    public class ToolEntry
+    {
+        public ToolType Type { get; set; }
+        public int Amount { get; set; }
+    }
+
+    [Serializable]
     public class GameState
     {
         // Resources as List for ScriptSerializer compatibility
@@ -104,7 +112,15 @@ namespace CivilizationGame
         public int Power { get; set; }
         public string Policy { get; set; }
         public int PolicyChangeCooldown { get; set; }
+        [System.Web.Script.Serialization.ScriptIgnore]
         public Dictionary<ToolType, int> Tools { get; set; }
+
+        // Tools as List for ScriptSerializer compatibility; Tools stays the live dictionary
+        public List<ToolEntry> ToolList
+        {
+            get { return Tools.Select(kv => new ToolEntry { Type = kv.Key, Amount = kv.Value }).ToList(); }
+            set { Tools = value.ToDictionary(e => e.Type, e => e.Amount); }
+        }
 
         public int ActionsUsedThisRound { get; set; }
         /// <summary>

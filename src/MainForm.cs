@@ -1935,8 +1935,7 @@ namespace CivilizationGame
                 // timer catches up on the next tick. 32 points per real day is one point every 45
                 // real minutes.
                 double gameTimePoints = realDays * 32.0;  // 32游戏时间点 = 1真实天
-                // Time only moves forward. Loading a save resets RealStartTime to now, which makes
-                // the computed time smaller than the stored time until real time catches up.
+                // Time only moves forward.
                 if (gameTimePoints > gameState.CurrentTimePoints)
                 {
                     double oldTime = gameState.CurrentTimePoints;
@@ -2483,7 +2482,7 @@ namespace CivilizationGame
         {
             lock (stateLock)
             {
-                var ser = new JavaScriptSerializer();
+                var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                 // The whole GameState is written, including operations and timers, in one file in
                 // the working folder.
                 string json = ser.Serialize(gameState);
@@ -2500,11 +2499,11 @@ namespace CivilizationGame
                 try
                 {
                     string json = File.ReadAllText("save.json");
-                    var ser = new JavaScriptSerializer();
+                    var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                     gameState = ser.Deserialize<GameState>(json);
-                    // The real clock restarts from now. Together with the check in UpdateGameTime,
-                    // the stored time is held until elapsed real time passes it.
-                    gameState.RealStartTime = DateTime.UtcNow;
+                    // The real clock is set back by the saved game time, so time goes on from the
+                    // saved point.
+                    gameState.RealStartTime = DateTime.UtcNow.AddDays(-gameState.CurrentTimePoints / 32.0);
                     UpdateUI();
                     MessageBox.Show("游戏已加载");
                 }
