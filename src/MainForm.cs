@@ -1131,14 +1131,14 @@ namespace CivilizationGame
 
         /// <summary>
         /// This generates a cellular-automaton continent map. The land probability is picked once,
-        /// either 0.5 or 0.29.
+        /// either 0.5 or 0.48; after the majority votes about 29% or 9% of the map is land.
         /// </summary>
         private void GenerateDefaultMap()
         {
             int width = 2699, height = 2250;
             Bitmap bmp = new Bitmap(width, height, PixelFormat.Format24bppRgb);
             Random rand = new Random();
-            double initialProb = rand.Next(2) == 0 ? 0.5 : 0.29;
+            double initialProb = rand.Next(2) == 0 ? 0.5 : 0.48;
             bool[,] grid = new bool[width, height];
             for (int x = 0; x < width; x++)
                 for (int y = 0; y < height; y++)

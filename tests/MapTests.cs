@@ -33,6 +33,7 @@ public class MapTests
             var sea = Enumerable.Range(0, map.Width).Select(x => new Point(x, map.Height / 2))
                 .First(p => map.GetPixel(p.X, p.Y).ToArgb() != Color.Green.ToArgb());
             Assert.Equal(-1, regions[sea.X, sea.Y]);
+            Assert.NotEmpty(((List<Point>[])g.Field("regionPixels"))[0]);
         }
     }
 
