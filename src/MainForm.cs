@@ -648,11 +648,10 @@ namespace CivilizationGame
                     else MessageBox.Show("该区域尚未正确识别");
                     return;
                 }
+                var owned = new HashSet<Point>(currentInitNation.Territory);
                 foreach (var pt in regionPixels[regionId])
                 {
-                    // Contains on a List is linear, so claiming a large region costs region size ×
-                    // territory size.
-                    if (!currentInitNation.Territory.Contains(pt))
+                    if (owned.Add(pt))
                         currentInitNation.Territory.Add(pt);
                 }
                 UpdateMapWithNationColors();
@@ -724,11 +723,11 @@ namespace CivilizationGame
 
                     // 精确填充多边形内部像素（包含边界）
                     HashSet<Point> insidePixels = GetPixelsInsidePolygon(closedPath);
+                    var owned = new HashSet<Point>(currentInitNation.Territory);
                     foreach (var pt in insidePixels)
                     {
                         // Sea pixels (-1) are never claimed.
-                        if (regionMap[pt.X, pt.Y] >= 0 &&
-                            !currentInitNation.Territory.Contains(pt))
+                        if (regionMap[pt.X, pt.Y] >= 0 && owned.Add(pt))
                         {
                             currentInitNation.Territory.Add(pt);
                         }
