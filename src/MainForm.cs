@@ -1263,13 +1263,14 @@ namespace CivilizationGame
         }
 
         // 调用工资输入框并检查余额
-        private int PromptForWage(string prompt, double startTime, double duration)
+        private int PromptForWage(string prompt, double startTime, double duration, out ResourceType currency)
         {
+            currency = ResourceType.CoinSilver;
             string input = Microsoft.VisualBasic.Interaction.InputBox(prompt, "工资", "0");
             // A return of -1 means "cancel", and callers test for a negative result. A wage of 0
-            // is valid and means no pay.
+            // is valid and means no pay. The coin checked here is handed back as the wage currency.
             if (!int.TryParse(input, out int wage) || wage < 0) return -1;
-            ResourceType currency = PromptForCurrency();
+            currency = PromptForCurrency();
             if (!CanAffordWage(startTime, duration, wage, currency))
             {
                 MessageBox.Show("工资超出支付能力（考虑未来收支）");
@@ -1331,9 +1332,8 @@ namespace CivilizationGame
                 int adjustedTime = Math.Max(1, baseTime - reduction);
                 double now = gameState.CurrentTimePoints;
 
-                int wage = PromptForWage("采集工资（0表示不支付）", now, adjustedTime);
+                int wage = PromptForWage("采集工资（0表示不支付）", now, adjustedTime, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 GameOperation op = new GameOperation
                 {
@@ -1386,9 +1386,8 @@ namespace CivilizationGame
                 int duration = TimePointsPerRealDay;
                 double now = gameState.CurrentTimePoints;
 
-                int wage = PromptForWage("采集工资（0表示不支付）", now, duration);
+                int wage = PromptForWage("采集工资（0表示不支付）", now, duration, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 GameOperation op = new GameOperation
                 {
@@ -1462,9 +1461,8 @@ namespace CivilizationGame
 
                 // The wage prompt runs before resources are deducted, so cancelling it costs
                 // nothing.
-                int wage = PromptForWage("建造工资（0表示不支付）", now, duration);
+                int wage = PromptForWage("建造工资（0表示不支付）", now, duration, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 // The cost is deducted at start. It is recorded in Consumed so that
                 // CheckCompletedOperations can return it if the wage cannot be paid.
@@ -1541,9 +1539,8 @@ namespace CivilizationGame
 
                 // The whole batch takes durationPerUnit points, not quantity × durationPerUnit, so
                 // the wage check uses that one span.
-                int wage = PromptForWage("冶炼工资（0表示不支付）", now, durationPerUnit);
+                int wage = PromptForWage("冶炼工资（0表示不支付）", now, durationPerUnit, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 // Ore and coal are deducted at start. The output is stored in Produced and
                 // credited only when the operation completes.
@@ -1629,9 +1626,8 @@ namespace CivilizationGame
 
                 double now = gameState.CurrentTimePoints;
 
-                int wage = PromptForWage("种植工资（0表示不支付）", now, duration);
+                int wage = PromptForWage("种植工资（0表示不支付）", now, duration, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 // One seed is used per planting. It is taken only after the wage has been
                 // accepted.
@@ -1664,9 +1660,8 @@ namespace CivilizationGame
                 double now = gameState.CurrentTimePoints;
                 int duration = 20;
 
-                int wage = PromptForWage("狩猎工资（0表示不支付）", now, duration);
+                int wage = PromptForWage("狩猎工资（0表示不支付）", now, duration, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 GameOperation op = new GameOperation
                 {
@@ -1696,9 +1691,8 @@ namespace CivilizationGame
                 double now = gameState.CurrentTimePoints;
                 int duration = 4;
 
-                int wage = PromptForWage("指标操作工资（0表示不支付）", now, duration);
+                int wage = PromptForWage("指标操作工资（0表示不支付）", now, duration, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 GameOperation op = new GameOperation
                 {
@@ -1851,9 +1845,8 @@ namespace CivilizationGame
                 double now = gameState.CurrentTimePoints;
                 int duration = 28;
 
-                int wage = PromptForWage("备战工资（0表示不支付）", now, duration);
+                int wage = PromptForWage("备战工资（0表示不支付）", now, duration, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 GameOperation op = new GameOperation
                 {
@@ -1885,9 +1878,8 @@ namespace CivilizationGame
                 // and end the war.
                 int duration = 40;
 
-                int wage = PromptForWage("进攻工资（0表示不支付）", now, duration);
+                int wage = PromptForWage("进攻工资（0表示不支付）", now, duration, out ResourceType currency);
                 if (wage < 0) return;
-                ResourceType currency = PromptForCurrency();
 
                 GameOperation op = new GameOperation
                 {

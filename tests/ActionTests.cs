@@ -14,7 +14,7 @@ public class ActionTests
             g.Start();
             g.Press("采木头", "abc");
             Assert.Empty(g.State.Operations);
-            g.Press("采木头", "0", "Yes", "Yes");
+            g.Press("采木头", "0", "Yes");
             g.Advance(3.9);
             Assert.Equal(10, g[ResourceType.Wood]);
             g.Advance(0.2);
@@ -35,8 +35,8 @@ public class ActionTests
             g.State.Tools[ToolType.Saw] = 0;
             g.State.Tools[ToolType.StonePickaxe] = 1;
             g.State.Tools[ToolType.IronPickaxe] = 1;
-            g.Press("采木头", "0", "Yes", "Yes");
-            g.Press("采石头", "0", "Yes", "Yes");
+            g.Press("采木头", "0", "Yes");
+            g.Press("采石头", "0", "Yes");
             Assert.Equal(new[] { ToolType.StoneAxe, ToolType.IronPickaxe }, g.State.Operations.Select(o => o.ToolUsed).ToArray());
             Assert.Equal(new[] { 16.0, 12.0 }, g.State.Operations.Select(o => o.Duration));
         }
@@ -50,10 +50,10 @@ public class ActionTests
             g.Start();
             g.State.Buildings.Add(BuildingType.Kiln);
             g[ResourceType.Coal] = 1;
-            g.Press("采汞矿", "0", "Yes", "Yes");
+            g.Press("采汞矿", "0", "Yes");
             g.Advance(28);
             Assert.Equal(20, g[ResourceType.MercuryOre]);
-            g.Press("炼汞", "8", "0", "Yes", "Yes");
+            g.Press("炼汞", "8", "0", "Yes");
             g.Advance(16);
             Assert.Equal(8, g[ResourceType.Mercury]);
             Assert.Equal(new[] { 12, 0 }, new[] { g[ResourceType.MercuryOre], g[ResourceType.Coal] });
@@ -66,7 +66,7 @@ public class ActionTests
         using (var g = new Game())
         {
             g.Start();
-            g.Press("采野春小麦", "0", "Yes", "Yes");
+            g.Press("采野春小麦", "0", "Yes");
             g.Advance(32);
             Assert.Equal(32, g[ResourceType.Wheat]);
             Assert.Empty(g.State.Operations);
@@ -81,8 +81,8 @@ public class ActionTests
             g.Start();
             g.Press("窑");
             Assert.Equal("资源不足：需要 Clay 5", g.Shown.Single());
-            g.Press("石斧", "0", "Yes", "Yes");
-            g.Press("木屋", "0", "Yes", "Yes");
+            g.Press("石斧", "0", "Yes");
+            g.Press("木屋", "0", "Yes");
             Assert.Equal(5, g[ResourceType.Wood]);
             Assert.Equal(9, g[ResourceType.Stone]);
             g.Advance(4);
@@ -106,10 +106,10 @@ public class ActionTests
             saved.Resources = r;
             System.IO.File.WriteAllText("save.json", new System.Web.Script.Serialization.JavaScriptSerializer().Serialize(saved));
             g.Press("加载");
-            g.Press("发酵面糊", "0", "Yes", "Yes");
+            g.Press("发酵面糊", "0", "Yes");
             g.Advance(32);
             Assert.Equal(10, g[ResourceType.FermentedDough]);
-            g.Press("面包", "0", "Yes", "Yes");
+            g.Press("面包", "0", "Yes");
             g.Press("面包");
             Assert.Equal("所有窑都在使用中，请等待", g.Shown.Single());
             g.Advance(5);
@@ -153,8 +153,8 @@ public class ActionTests
         using (var g = new Game())
         {
             g.Start();
-            g.Press("种春小麦", "No", "0", "Yes", "Yes");
-            g.Press("种白菜", "Yes", "0", "Yes", "Yes");
+            g.Press("种春小麦", "No", "0", "Yes");
+            g.Press("种白菜", "Yes", "0", "Yes");
             Assert.Equal(4, g[ResourceType.SeedWheatSpring]);
             g.Advance(320);
             Assert.Equal(5, g[ResourceType.Cabbage]);
@@ -196,7 +196,7 @@ public class ActionTests
         using (var g = new Game())
         {
             g.Start();
-            g.Press("猎野牛", "0", "Yes", "Yes");
+            g.Press("猎野牛", "0", "Yes");
             g.Advance(20);
             Assert.Equal(1, g.State.Cows);
             Assert.Equal(new[] { 20, 5 }, new[] { g[ResourceType.Beef], g[ResourceType.Leather] });
@@ -210,8 +210,8 @@ public class ActionTests
         {
             g.Start();
             g.State.Morale = 98;
-            g.Press("娱乐", "0", "Yes", "Yes");
-            g.Press("演练", "0", "Yes", "Yes");
+            g.Press("娱乐", "0", "Yes");
+            g.Press("演练", "0", "Yes");
             g.Advance(4);
             Assert.Equal(100, g.State.Morale);
             Assert.Equal(55, g.State.MilitaryMorale);
@@ -228,7 +228,7 @@ public class ActionTests
             Assert.Equal("需要先铸造铸币模具", g.Shown.Single());
             g[ResourceType.Iron] = 1;
             g[ResourceType.Copper] = 2;
-            g.Press("铸币模具", "0", "Yes", "Yes");
+            g.Press("铸币模具", "0", "Yes");
             g.Advance(2);
             g.Press("铸币", "Yes", "2");
             Assert.Equal(0, g[ResourceType.Copper]);
@@ -248,7 +248,8 @@ public class ActionTests
             g.Press("铸币", "Yes", "1");
             g.Press("采木头", "6", "Yes");
             Assert.Equal("工资超出支付能力（考虑未来收支）", g.Shown.Last());
-            g.Press("采木头", "5", "Yes", "Yes");
+            g.Press("采木头", "5", "Yes");
+            Assert.Single(g.Shown, s => s.StartsWith("选择工资货币"));
             g.Advance(20);
             Assert.Equal(0, g.State.CoinCopperAmount);
             Assert.Equal(51, g.State.Morale);
@@ -262,8 +263,8 @@ public class ActionTests
         {
             g.Start();
             g.State.CoinCopperAmount = 3;
-            g.Press("木屋", "3", "Yes", "Yes");
-            g.Press("石斧", "3", "Yes", "Yes");
+            g.Press("木屋", "3", "Yes");
+            g.Press("石斧", "3", "Yes");
             g.Advance(1);
             g.Advance(3);
             Assert.Contains("工资支付失败，CoinCopper不足，操作取消，民心-50，威望-50", g.Log);
@@ -312,7 +313,7 @@ public class ActionTests
         using (var g = new Game())
         {
             g.Start();
-            g.Press("备战", "0", "Yes", "Yes");
+            g.Press("备战", "0", "Yes");
             g.Advance(27.9);
             Assert.DoesNotContain("备战完成", g.Log);
             g.Advance(0.2);
@@ -331,11 +332,11 @@ public class ActionTests
             g.Press("宣战", "乙", "10", "0");
             g.Press("备战");
             Assert.Equal("已经在战争中，无法同时备战另一场", g.Shown.Single());
-            g.Press("进攻", "0", "Yes", "Yes");
+            g.Press("进攻", "0", "Yes");
             g.Advance(40);
             Assert.Equal(15, g.State.SurrenderProgress);
             g.State.SurrenderProgress = 85;
-            g.Press("进攻", "0", "Yes", "Yes");
+            g.Press("进攻", "0", "Yes");
             g.Advance(40);
             Assert.Null(g.State.CurrentEnemy);
             Assert.Contains("战争胜利，敌方投降", g.Log);

@@ -15,9 +15,9 @@ public class ClockTests
             g.Start();
             g.Press("加载");
             Assert.Equal("无存档", g.Shown.Single());
-            g.Press("石斧", "0", "Yes", "Yes");
+            g.Press("石斧", "0", "Yes");
             g.Advance(10);
-            g.Press("采木头", "0", "Yes", "Yes");
+            g.Press("采木头", "0", "Yes");
             for (int x = 0; x < 200; x++)
                 for (int y = 0; y < 200; y++)
                     g.State.PlayerNation.Territory.Add(new Point(x, y));
@@ -64,8 +64,8 @@ public class ClockTests
         using (var g = new Game())
         {
             g.Start();
-            g.Press("娱乐", "0", "Yes", "Yes");
-            g.Press("演练", "0", "Yes", "Yes");
+            g.Press("娱乐", "0", "Yes");
+            g.Press("演练", "0", "Yes");
             g.Press("娱乐");
             Assert.Equal("本轮行动次数已达上限 (2)", g.Shown.Single());
             g.State.CoinSilverAmount = 1;
