@@ -844,7 +844,9 @@ namespace CivilizationGame
             {
                 g.DrawImage(drawOverlay, 0, 0);
             }
+            Image shown = mapPictureBox.Image;
             mapPictureBox.Image = displayMap;
+            if (shown != originalMap) shown?.Dispose();
         }
 
         /// <summary>
@@ -1196,7 +1198,9 @@ namespace CivilizationGame
                         bmp.SetPixel(pt.X, pt.Y, nation.Color);
                 }
             }
+            Image shown = mapPictureBox.Image;
             mapPictureBox.Image = bmp;
+            if (shown != originalMap) shown?.Dispose();
         }
 
         private void UpdateNationList()

@@ -60,7 +60,11 @@ public class MapTests
             g.Drag(new Point(10, 40), new Point(60, 40), new Point(60, 80), new Point(10, 80));
             Assert.Equal("请先选择一个国家", g.Shown.Single());
             g.Press("新建国家", "甲");
+            g.Mouse("OnMouseDown", new Point(10, 40));
+            g.Mouse("OnMouseMove", new Point(60, 40));
+            var stroke = ((PictureBox)g.Field("mapPictureBox")).Image;
             g.Drag(new Point(10, 40), new Point(60, 40), new Point(60, 80), new Point(10, 80));
+            Assert.Throws<System.ArgumentException>(() => stroke.Width);
             var nation = ((List<Nation>)g.Field("initNations")).Single();
             Assert.Equal(51 * 20, nation.Territory.Count);
             Assert.All(nation.Territory, p => Assert.True(p.Y < 60));
