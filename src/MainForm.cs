@@ -1871,6 +1871,8 @@ namespace CivilizationGame
         {
             lock (stateLock)
             {
+                if (!CanStartNewAction(true)) return;
+
                 if (gameState.CurrentEnemy == null)
                 {
                     MessageBox.Show("没有宣战");

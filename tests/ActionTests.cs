@@ -333,8 +333,11 @@ public class ActionTests
             g.Press("备战");
             Assert.Equal("已经在战争中，无法同时备战另一场", g.Shown.Single());
             g.Press("进攻", "0", "Yes");
+            g.Press("进攻", "0", "Yes");
+            g.Press("进攻");
+            Assert.Equal("本轮行动次数已达上限 (2)", g.Shown.Single());
             g.Advance(40);
-            Assert.Equal(15, g.State.SurrenderProgress);
+            Assert.Equal(30, g.State.SurrenderProgress);
             g.State.SurrenderProgress = 85;
             g.Press("进攻", "0", "Yes");
             g.Advance(40);
