@@ -718,6 +718,9 @@ namespace CivilizationGame
                     if (currentInitNation == null)
                     {
                         MessageBox.Show("请先选择一个国家");
+                        drawOverlay?.Dispose();
+                        drawOverlay = null;
+                        UpdateMapWithNationColors();
                         return;
                     }
 
