@@ -2501,6 +2501,7 @@ namespace CivilizationGame
                     string json = File.ReadAllText("save.json");
                     var ser = new JavaScriptSerializer { MaxJsonLength = int.MaxValue };
                     gameState = ser.Deserialize<GameState>(json);
+                    gameState.PlayerNation = gameState.AllNations.First(n => n.IsHuman);
                     // The real clock is set back by the saved game time, so time goes on from the
                     // saved point.
                     gameState.RealStartTime = DateTime.UtcNow.AddDays(-gameState.CurrentTimePoints / 32.0);
