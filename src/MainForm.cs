@@ -1562,6 +1562,7 @@ namespace CivilizationGame
                     Amount = quantity,
                     StartTime = now,
                     Duration = durationPerUnit,
+                    Consumed = new List<ResourceEntry> { new ResourceEntry { Type = ore, Amount = quantity }, new ResourceEntry { Type = ResourceType.Coal, Amount = coalNeeded } },
                     Produced = new List<ResourceEntry> { new ResourceEntry { Type = output, Amount = quantity } },
                     RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
                     WageAmount = wage,
@@ -1650,6 +1651,7 @@ namespace CivilizationGame
                     RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
                     WageAmount = wage,
                     WageCurrency = currency,
+                    Consumed = new List<ResourceEntry> { new ResourceEntry { Type = seedType, Amount = 1 } },
                     Amount = keepSeedFlag ? 1 : 0
                 };
                 gameState.Operations.Add(op);
