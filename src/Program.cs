@@ -20,8 +20,3 @@ namespace CivilizationGame
         }
     }
 }
-
-class f
-{
-    internal static System.Collections.Generic.Dictionary<string, int> hc;
-}
