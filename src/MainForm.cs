@@ -1243,7 +1243,7 @@ namespace CivilizationGame
             // This is the running net change to the chosen coin stock between now and the end of
             // the new operation. Wages of operations that finish inside that window count against
             // it. Coins from casts that finish inside the window count for it.
-            int futureWages = 0;
+            int balanceChange = 0;
             foreach (var op in gameState.Operations)
             {
                 // Only operations finishing in (startTime, endTime] count, because
@@ -1252,21 +1252,21 @@ namespace CivilizationGame
                 if (op.EndTime > startTime && op.EndTime <= endTime)
                 {
                     if (op.WageCurrency == currency)
-                        futureWages -= op.WageAmount;
+                        balanceChange -= op.WageAmount;
                     // Minted coins reach the balance only when the cast completes. A cast that
                     // finishes before this operation's end is treated as future income.
                     if (op.Type == "CastCoin" && op.Produced != null)
                     {
                         foreach (var item in op.Produced)
-                            if (item.Type == currency) futureWages += item.Amount;
+                            if (item.Type == currency) balanceChange += item.Amount;
                     }
                 }
             }
             // The new operation's own wage is due at its end, so it is subtracted last. Example:
             // balance 10, one earlier op paying 4 ends in the window, a cast of 5 coins ends in
             // the window, new wage 12 → 10 − 4 + 5 − 12 = −1, refused.
-            futureWages -= wage;
-            return currentBalance + futureWages >= 0;
+            balanceChange -= wage;
+            return currentBalance + balanceChange >= 0;
         }
 
         // 调用工资输入框并检查余额
@@ -1512,7 +1512,7 @@ namespace CivilizationGame
                 Tuple<ResourceType, int, int> recipe = SmeltRecipes[ore];
                 ResourceType output = recipe.Item1;
                 int consumePerUnit = recipe.Item2;
-                int durationPerUnit = recipe.Item3;
+                int batchDuration = recipe.Item3;
 
                 string input = Microsoft.VisualBasic.Interaction.InputBox("请输入冶炼数量（最多100）", "数量", "1");
                 if (!int.TryParse(input, out int quantity) || quantity < 1 || quantity > 100)
@@ -1544,9 +1544,9 @@ namespace CivilizationGame
 
                 double now = gameState.CurrentTimePoints;
 
-                // The whole batch takes durationPerUnit points, not quantity × durationPerUnit, so
+                // The whole batch takes batchDuration points, not quantity × batchDuration, so
                 // the wage check uses that one span.
-                int wage = PromptForWage("冶炼工资（0表示不支付）", now, durationPerUnit, out ResourceType currency);
+                int wage = PromptForWage("冶炼工资（0表示不支付）", now, batchDuration, out ResourceType currency);
                 if (wage < 0) return;
 
                 // Ore and coal are deducted at start. The output is stored in Produced and
@@ -1561,7 +1561,7 @@ namespace CivilizationGame
                     Resource = ore,
                     Amount = quantity,
                     StartTime = now,
-                    Duration = durationPerUnit,
+                    Duration = batchDuration,
                     Consumed = new List<ResourceEntry> { new ResourceEntry { Type = ore, Amount = quantity }, new ResourceEntry { Type = ResourceType.Coal, Amount = coalNeeded } },
                     Produced = new List<ResourceEntry> { new ResourceEntry { Type = output, Amount = quantity } },
                     RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
@@ -2106,7 +2106,7 @@ namespace CivilizationGame
                 }
                 // Every 5 coins of wage multiply the completion yield. Example: wage 0 → ×1, wage
                 // 12 → ×3.
-                int tripMultiplier = 1 + op.WageAmount / 5;
+                int wageMultiplier = 1 + op.WageAmount / 5;
                 switch (op.Type)
                 {
                     // Collections already credited their output segment by segment, so completion
@@ -2138,7 +2138,7 @@ namespace CivilizationGame
                         {
                             // Example: one dough build with wage 10 gives 10 × 3 = 30 dough.
                             int baseAmount = 10;
-                            int amount = baseAmount * tripMultiplier;
+                            int amount = baseAmount * wageMultiplier;
                             var res = gameState.Resources;
                             res[ResourceType.FermentedDough] = res[ResourceType.FermentedDough] + amount;
                             gameState.Resources = res;
@@ -2146,7 +2146,7 @@ namespace CivilizationGame
                         else if (op.Building == BuildingType.Bread)
                         {
                             int baseAmt = 1;
-                            int amt = baseAmt * tripMultiplier;
+                            int amt = baseAmt * wageMultiplier;
                             var res = gameState.Resources;
                             res[ResourceType.Bread] = res[ResourceType.Bread] + amt;
                             gameState.Resources = res;
@@ -2158,7 +2158,7 @@ namespace CivilizationGame
                             foreach (var item in op.Produced)
                             {
                                 int baseQty = item.Amount;
-                                int qty = baseQty * tripMultiplier;
+                                int qty = baseQty * wageMultiplier;
                                 var res = gameState.Resources;
                                 res[item.Type] = res[item.Type] + qty;
                                 gameState.Resources = res;
@@ -2173,9 +2173,9 @@ namespace CivilizationGame
                         // The normal harvest is 10. Keeping seed gives 5 instead, plus morale +1.
                         // Both are scaled by the wage multiplier.
                         int baseYield = 10;
-                        int yield = baseYield * tripMultiplier;
+                        int yield = baseYield * wageMultiplier;
                         // The keep-seed yield replaces the normal one rather than adding to it.
-                        if (op.Amount == 1) yield = 5 * tripMultiplier;
+                        if (op.Amount == 1) yield = 5 * wageMultiplier;
                         var resPlant = gameState.Resources;
                         resPlant[crop] = resPlant[crop] + yield;
                         gameState.Resources = resPlant;
@@ -2189,15 +2189,15 @@ namespace CivilizationGame
                         {
                             gameState.Pigs += 1;
                             var resHunt = gameState.Resources;
-                            resHunt[ResourceType.Pork] = resHunt[ResourceType.Pork] + 10 * tripMultiplier;
+                            resHunt[ResourceType.Pork] = resHunt[ResourceType.Pork] + 10 * wageMultiplier;
                             gameState.Resources = resHunt;
                         }
                         else if (op.ActionName == "野牛")
                         {
                             gameState.Cows += 1;
                             var resHunt = gameState.Resources;
-                            resHunt[ResourceType.Beef] = resHunt[ResourceType.Beef] + 20 * tripMultiplier;
-                            resHunt[ResourceType.Leather] = resHunt[ResourceType.Leather] + 5 * tripMultiplier;
+                            resHunt[ResourceType.Beef] = resHunt[ResourceType.Beef] + 20 * wageMultiplier;
+                            resHunt[ResourceType.Leather] = resHunt[ResourceType.Leather] + 5 * wageMultiplier;
                             gameState.Resources = resHunt;
                         }
                         break;
@@ -2402,9 +2402,9 @@ namespace CivilizationGame
             int dayOfYear = totalDays % 360;
             int month = 1 + dayOfYear / 30;
             int day = 1 + dayOfYear % 30;
-            int halfDayIndex = (int)timePoints % 4;
+            int quarterDayIndex = (int)timePoints % 4;
             string timeStr;
-            switch (halfDayIndex)
+            switch (quarterDayIndex)
             {
                 case 0: timeStr = "00Z"; break;
                 case 1: timeStr = "06Z"; break;
