@@ -1352,7 +1352,7 @@ namespace CivilizationGame
                     SegmentIndex = 0,
                     LastSegmentTime = now,
                     Produced = new List<ResourceEntry>(),
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1406,7 +1406,7 @@ namespace CivilizationGame
                     SegmentIndex = 0,
                     LastSegmentTime = now,
                     Produced = new List<ResourceEntry>(),
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1488,7 +1488,7 @@ namespace CivilizationGame
                     StartTime = now,
                     Duration = duration,
                     Consumed = cost.Select(kv => new ResourceEntry { Type = kv.Key, Amount = kv.Value }).ToList(),
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1564,7 +1564,7 @@ namespace CivilizationGame
                     Duration = batchDuration,
                     Consumed = new List<ResourceEntry> { new ResourceEntry { Type = ore, Amount = quantity }, new ResourceEntry { Type = ResourceType.Coal, Amount = coalNeeded } },
                     Produced = new List<ResourceEntry> { new ResourceEntry { Type = output, Amount = quantity } },
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1648,7 +1648,7 @@ namespace CivilizationGame
                     CropType = crop,
                     StartTime = now,
                     Duration = duration,
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency,
                     Consumed = new List<ResourceEntry> { new ResourceEntry { Type = seedType, Amount = 1 } },
@@ -1678,7 +1678,7 @@ namespace CivilizationGame
                     ActionName = animal,
                     StartTime = now,
                     Duration = duration,
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1709,7 +1709,7 @@ namespace CivilizationGame
                     ActionName = action,
                     StartTime = now,
                     Duration = duration,
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1778,7 +1778,7 @@ namespace CivilizationGame
                     StartTime = now,
                     Duration = duration,
                     Produced = new List<ResourceEntry> { new ResourceEntry { Type = coinMetal, Amount = quantity * 5 } },
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay
                 };
                 gameState.Operations.Add(op);
                 RecordActionStart(false);
@@ -1862,7 +1862,7 @@ namespace CivilizationGame
                     Type = "PrepareWar",
                     StartTime = now,
                     Duration = duration,
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1898,7 +1898,7 @@ namespace CivilizationGame
                     EnemyNation = gameState.CurrentEnemy,
                     StartTime = now,
                     Duration = duration,
-                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * 32.0,
+                    RealStartTime = (DateTime.UtcNow - gameState.RealStartTime).TotalDays * TimePointsPerRealDay,
                     WageAmount = wage,
                     WageCurrency = currency
                 };
@@ -1936,7 +1936,7 @@ namespace CivilizationGame
                 // Game time is derived from wall-clock time, not by counting ticks, so a stalled
                 // timer catches up on the next tick. 32 points per real day is one point every 45
                 // real minutes.
-                double gameTimePoints = realDays * 32.0;  // 32游戏时间点 = 1真实天
+                double gameTimePoints = realDays * TimePointsPerRealDay;  // 32游戏时间点 = 1真实天
                 // Time only moves forward.
                 if (gameTimePoints > gameState.CurrentTimePoints)
                 {
@@ -1944,7 +1944,7 @@ namespace CivilizationGame
                     gameState.CurrentTimePoints = gameTimePoints;
 
                     // 更新轮次（每32游戏时间点重置一次）
-                    if (gameState.CurrentTimePoints - gameState.RoundResetTime >= 32.0)
+                    if (gameState.CurrentTimePoints - gameState.RoundResetTime >= TimePointsPerRealDay)
                     {
                         gameState.RoundResetTime = gameState.CurrentTimePoints;
                         gameState.ActionsUsedThisRound = 0;
@@ -1974,7 +1974,7 @@ namespace CivilizationGame
         {
             if (gameState.WarDeclarationTime < 0) return;
             // Military pay falls due 720 points (180 game days) after the declaration.
-            double paymentDue = 3 * 240;
+            double paymentDue = TimePointsPerGameDay * 180;
             if (gameState.CurrentTimePoints - gameState.WarDeclarationTime >= paymentDue)
             {
                 // The whole amount must come from one coin type, tried in the order copper,
@@ -2011,8 +2011,8 @@ namespace CivilizationGame
         {
             // 4 points make a day and 90 days make a season, so each season is 360 points and a
             // year is 1440. The Season enum is used by index 0..3.
-            double days = gameState.CurrentTimePoints / 4.0;
-            int seasonIndex = (int)(days / 90) % 4;
+            double days = gameState.CurrentTimePoints / TimePointsPerGameDay;
+            int seasonIndex = (int)(days / SeasonLength) % 4;
             Season newSeason = (Season)seasonIndex;
             if (newSeason != gameState.CurrentSeason)
             {
@@ -2243,7 +2243,7 @@ namespace CivilizationGame
         {
             double now = gameState.CurrentTimePoints;
             // The window is 112 points, which is 28 game days.
-            double interval = 4 * 28;
+            double interval = TimePointsPerGameDay * 28;
             if (now - gameState.LastConstructionCheckTime >= interval)
             {
                 double cutoff = now - interval;
@@ -2277,7 +2277,7 @@ namespace CivilizationGame
         {
             double now = gameState.CurrentTimePoints;
             // The window is 480 points, which is 120 game days.
-            double interval = 2 * 2 * 120;
+            double interval = TimePointsPerGameDay * 120;
             if (now - gameState.LastMilitarismCheckTime >= interval)
             {
                 double cutoff = now - interval;
@@ -2351,7 +2351,7 @@ namespace CivilizationGame
         private void CheckRandomEvent()
         {
             // At most one roll per new game day, with a 5% chance of an event.
-            int days = (int)(gameState.CurrentTimePoints / 4);
+            int days = (int)(gameState.CurrentTimePoints / TimePointsPerGameDay);
             if (days > gameState.LastEventDay)
             {
                 gameState.LastEventDay = days;
@@ -2397,12 +2397,12 @@ namespace CivilizationGame
         private string FormatDate(double timePoints)
         {
             // 1 游戏天 = 4 时间点，每年360天，每月30天
-            int totalDays = (int)(timePoints / 4);   // 游戏天数
+            int totalDays = (int)(timePoints / TimePointsPerGameDay);   // 游戏天数
             int year = 1 + totalDays / 360;
             int dayOfYear = totalDays % 360;
             int month = 1 + dayOfYear / 30;
             int day = 1 + dayOfYear % 30;
-            int quarterDayIndex = (int)timePoints % 4;
+            int quarterDayIndex = (int)timePoints % TimePointsPerGameDay;
             string timeStr;
             switch (quarterDayIndex)
             {
@@ -2506,7 +2506,7 @@ namespace CivilizationGame
                     gameState.PlayerNation = gameState.AllNations.First(n => n.IsHuman);
                     // The real clock is set back by the saved game time, so time goes on from the
                     // saved point.
-                    gameState.RealStartTime = DateTime.UtcNow.AddDays(-gameState.CurrentTimePoints / 32.0);
+                    gameState.RealStartTime = DateTime.UtcNow.AddDays(-gameState.CurrentTimePoints / TimePointsPerRealDay);
                     UpdateUI();
                     MessageBox.Show("游戏已加载");
                 }
