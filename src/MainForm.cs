@@ -1114,15 +1114,13 @@ namespace CivilizationGame
 
             foreach (var group in groups)
             {
-                string key = group.Key;
-                var candidates = key.Split(',').Select(int.Parse).ToList();
+                var candidates = group.Key.Split(',').Select(int.Parse).ToList();
                 if (candidates.Count < 2) continue;
                 // Within a group, pixels are dealt round-robin among the candidate regions.
                 // Example: a "2,5" group of 5 pixels gives 3 to region 2 and 2 to region 5.
                 for (int i = 0; i < group.Count(); i++)
                 {
-                    int idx = i % candidates.Count;
-                    int choice = candidates[idx];
+                    int choice = candidates[i % candidates.Count];
                     Point p = group.ElementAt(i);
                     regionMap[p.X, p.Y] = choice;
                     regionsList[choice].Add(p);
@@ -1511,7 +1509,6 @@ namespace CivilizationGame
                 }
                 Tuple<ResourceType, int, int> recipe = SmeltRecipes[ore];
                 ResourceType output = recipe.Item1;
-                int consumePerUnit = recipe.Item2;
                 int batchDuration = recipe.Item3;
 
                 string input = Microsoft.VisualBasic.Interaction.InputBox("请输入冶炼数量（最多100）", "数量", "1");
@@ -2157,8 +2154,7 @@ namespace CivilizationGame
                         {
                             foreach (var item in op.Produced)
                             {
-                                int baseQty = item.Amount;
-                                int qty = baseQty * wageMultiplier;
+                                int qty = item.Amount * wageMultiplier;
                                 var res = gameState.Resources;
                                 res[item.Type] = res[item.Type] + qty;
                                 gameState.Resources = res;
