@@ -71,7 +71,7 @@ namespace CivilizationGame
     [Serializable]
     public class GameState
     {
-        // Resources as List for ScriptSerializer compatibility
+        // Resources as List for JavaScriptSerializer compatibility
         public List<ResourceEntry> ResourceList { get; set; }
         
         // Dictionary compatibility helper
@@ -115,7 +115,7 @@ namespace CivilizationGame
         [System.Web.Script.Serialization.ScriptIgnore]
         public Dictionary<ToolType, int> Tools { get; set; }
 
-        // Tools as List for ScriptSerializer compatibility; Tools stays the live dictionary
+        // Tools as List for JavaScriptSerializer compatibility; Tools stays the live dictionary
         public List<ToolEntry> ToolList
         {
             get { return Tools.Select(kv => new ToolEntry { Type = kv.Key, Amount = kv.Value }).ToList(); }
